@@ -19,7 +19,8 @@ using System.Windows.Forms;
 
 sealed class Launcher : Form {
     const string Game = "Metin2Distribute-MobPass.exe";
-    const string UpdateUrl = "https://203.0.113.10/updates/";
+    // PATCHER_UPDATE_URL, when set, takes the place of the fixed update address.
+    static readonly string UpdateUrl = Environment.GetEnvironmentVariable("PATCHER_UPDATE_URL") ?? "https://203.0.113.10/updates/";
     const string ThemeImage = "daldetra-theme.jpg";
     static readonly string[] UpdatePaths = { "pack/root.eix", "pack/root.epk", "lib/metinpro_credentials.pyd" };
     static readonly string[] ClientUpdatePaths = { "Metin2Distribute-MobPass.exe", "daldetra_boss.tga" };
