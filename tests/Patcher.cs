@@ -4,6 +4,8 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -27,14 +29,28 @@ static class Patcher {
         catch (TargetInvocationException exception) { throw exception.InnerException; }
     }
     internal static int Verify(string folder) { return (int)Call(Launcher, "Main", new object[] { new[] { "--verify", folder } }); }
+    internal static T Get<T>(object launcher, string field) { return (T)Launcher.GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(launcher); }
+    internal static Form Create(string folder) { return (Form)Activator.CreateInstance(Launcher, BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { folder }, null); }
+    // The window as Main runs it: shown, with the check that Shown starts run to its end.
+    internal static Form Open(string folder) {
+        Form launcher = Create(folder); launcher.Show();
+        Until(() => Get<Button>(launcher, "update").Enabled);
+        return launcher;
+    }
+    internal static void Until(Func<bool> done) {
+        var watch = Stopwatch.StartNew();
+        while (!done()) { Assert.True(watch.Elapsed < TimeSpan.FromSeconds(30), "timed out"); Application.DoEvents(); Thread.Sleep(10); }
+    }
 
     // A folder with the files the manifests name, the game stand-in among them.
-    internal static string Release(string version) {
+    internal static string Release() {
         string folder = NewFolder();
-        foreach (string path in new[] { "pack/root.eix", "pack/root.epk", "lib/metinpro_credentials.pyd", "daldetra_boss.tga" }) Write(folder, path, path + " " + version);
+        foreach (string path in new[] { "pack/root.eix", "pack/root.epk", "lib/metinpro_credentials.pyd", "daldetra_boss.tga" }) Write(folder, path, path + " 2");
         File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "stand-in", "Metin2Distribute-MobPass.exe"), Path.Combine(folder, "Metin2Distribute-MobPass.exe"));
         return folder;
     }
+    // A copy of the release with pack/root.eix out of date.
+    internal static string OlderGame(string release) { string game = NewFolder(); CopyFolder(release, game); Write(game, "pack/root.eix", "old"); return game; }
     internal static string NewFolder() { string folder = Path.Combine(Path.GetTempPath(), "patcher-test-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(folder); return folder; }
     internal static void Write(string folder, string path, string text) { string file = Path.Combine(folder, path); Directory.CreateDirectory(Path.GetDirectoryName(file)); File.WriteAllText(file, text); }
     internal static void CopyFolder(string from, string to) {
