@@ -7,7 +7,7 @@ set -euo pipefail
 here=$(cd "$(dirname "$0")/.." && pwd)
 dotnet build "$here/src" -c Release -nologo -v q
 out=$here/src/bin/Release/net48
-folder=$(mkdir -p "${1:-$(mktemp -d)}" && cd "${1:-$_}" && pwd)
+folder=${1:-$(mktemp -d)}; mkdir -p "$folder"; folder=$(cd "$folder" && pwd)
 release=$folder/release; game=$folder/game
 mkdir -p "$release/pack" "$release/lib" "$game/pack"
 printf 'root index 2\n' > "$release/pack/root.eix"
