@@ -136,9 +136,9 @@ sealed class Launcher : Form {
         Image image = null;
         string candidate = Path.Combine(folder, ThemeImage);
         // The image is copied into a new Bitmap so that the source is disposed and the file is not
-        // kept locked while an update replaces it. An unreadable file falls back to the embedded
-        // art.
-        if (File.Exists(candidate)) { try { using (var source = Image.FromFile(candidate)) image = new Bitmap(source); } catch (ArgumentException) { } catch (IOException) { } }
+        // kept locked while an update replaces it. An unreadable or corrupt file (GDI+ reports an
+        // unknown format as OutOfMemoryException) falls back to the embedded art.
+        if (File.Exists(candidate)) { try { using (var source = Image.FromFile(candidate)) image = new Bitmap(source); } catch (ArgumentException) { } catch (IOException) { } catch (OutOfMemoryException) { } }
         if (image == null) using (Stream stream = typeof(Launcher).Assembly.GetManifestResourceStream("Daldetra.Patcher.Art")) using (var source = Image.FromStream(stream)) image = new Bitmap(source);
         // The old image is disposed only after the panel points at the new one.
         Image previous = hero.BackgroundImage; hero.BackgroundImage = image; if (previous != null) previous.Dispose();

@@ -44,6 +44,8 @@ public class WindowTests {
     public void ThemeIsTheFolderImageElseTheEmbeddedArt() {
         string release = Patcher.Release(), game = Patcher.NewFolder();
         Patcher.CopyFolder(release, game);
+        // A corrupt image in the game folder falls back to the embedded art.
+        Patcher.Write(game, "daldetra-theme.jpg", "not an image");
         using (var theme = new Bitmap(40, 30)) theme.Save(Path.Combine(release, "daldetra-theme.jpg"), ImageFormat.Jpeg);
         using (Image art = Image.FromStream(Patcher.Launcher.Assembly.GetManifestResourceStream("Daldetra.Patcher.Art")))
         using (Form launcher = Patcher.Create(game))
