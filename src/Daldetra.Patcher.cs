@@ -178,10 +178,10 @@ sealed class Launcher : Form {
         Size desktop = DesktopResolution(); Size chosen = desktop;
         string daldetraFile = Path.Combine(folder, "daldetra-display.cfg"), metinFile = Path.Combine(folder, "metin2.cfg");
         List<string> metinSettings = new List<string>(File.Exists(metinFile) ? File.ReadAllLines(metinFile, Encoding.Default) : new string[0]);
-        string[] metinSection = File.Exists(daldetraFile) ? File.ReadAllLines(daldetraFile) : metinSettings.ToArray();
+        string[] settings = File.Exists(daldetraFile) ? File.ReadAllLines(daldetraFile) : metinSettings.ToArray();
         // In fullscreen the previous windowed size is kept in daldetra-display.cfg, so switching
         // back restores it.
-        string currentWidth = Setting(metinSection, "WIDTH", "800"), currentHeight = Setting(metinSection, "HEIGHT", "600");
+        string currentWidth = Setting(settings, "WIDTH", "800"), currentHeight = Setting(settings, "HEIGHT", "600");
         if (!fullscreen.Checked) {
             chosen = ParseResolution(resolution.Text);
             // A typed size must be at least 800×600 and fit the desktop. The exception stops the
